@@ -195,10 +195,10 @@ namespace UnityUdonTL.UdonSharp
                 // passes, so firing lags the count by one frame.
                 if(item.Value <= 0)
                 {
-                    // The event runs before removal, so if it requeues its own name here, Add
-                    // throws because the old entry still exists.
-                    SendCustomEvent(item.Key);
+                    // The entry is removed before the event runs, so the event may queue its
+                    // own name again.
                     frameDelayedEventStackUpdate.Remove(item.Key);
+                    SendCustomEvent(item.Key);
                 } else
                 {
                     frameDelayedEventStackUpdate[item.Key] --;
@@ -209,8 +209,8 @@ namespace UnityUdonTL.UdonSharp
             {
                 if (item.Value <= 0)
                 {
-                    SendCustomEvent(item.Key);
                     secondsDelayedEventStackUpdate.Remove(item.Key);
+                    SendCustomEvent(item.Key);
                 }
                 else
                 {
@@ -231,8 +231,8 @@ namespace UnityUdonTL.UdonSharp
             {
                 if(item.Value <= 0)
                 {
-                    SendCustomEvent(item.Key);
                     frameDelayedEventStackLateUpdate.Remove(item.Key);
+                    SendCustomEvent(item.Key);
                 } else
                 {
                     frameDelayedEventStackLateUpdate[item.Key]--;
@@ -243,8 +243,8 @@ namespace UnityUdonTL.UdonSharp
             {
                 if (item.Value <= 0)
                 {
-                    SendCustomEvent(item.Key);
                     secondsDelayedEventStackLateUpdate.Remove(item.Key);
+                    SendCustomEvent(item.Key);
                 }
                 else
                 {
