@@ -490,11 +490,11 @@ namespace Pribevia.UniVideo
                     return;
                 }
 
-                // A URL containing ".playlist" is handed to the playlist instead of the queue, and
-                // playerReady is not set on this path.
+                // A URL containing ".playlist" is handed to the playlist instead of the queue.
                 if (videoURL.ToLower().Contains(".playlist") && playlist != null)
                 {
                     playlist.ReloadRemotePlaylist(videoURL);
+                    playerReady = true;
                 }
                 else if (queue != null)
                 {

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace Pribevia.UniVideo.Plugins
+{
+    [AddComponentMenu("Pribevia/Plugins/History")]
+    public class History : MonoBehaviour
+    {
+    }
+}

@@ -1,0 +1,104 @@
+// Part of the engine stand-in: reads a media file's or link's length, picture size and format with
+// ffprobe (Debian's ffmpeg), for the sound, video, texture and AVPro stand-ins.
+using System;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+
+namespace UnityEngine
+{
+    internal class MediaInfo
+    {
+        public double duration;
+        public int width;
+        public int height;
+        public string format = "";
+
+        public bool hasPicture => width > 0;
+    }
+
+    internal static class MediaProbe
+    {
+        /// <summary>Null when the input cannot be read as media.</summary>
+        public static MediaInfo Probe(string input)
+        {
+            var info = new ProcessStartInfo("ffprobe")
+            {
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false
+            };
+            foreach (var arg in new[] { "-v", "error", "-show_entries",
+                         "format=duration,format_name:stream=codec_type,width,height:stream_disposition=attached_pic",
+                         "-of", "default=nw=1", input })
+                info.ArgumentList.Add(arg);
+            using var process = Process.Start(info);
+            string output = process.StandardOutput.ReadToEnd();
+            process.StandardError.ReadToEnd();
+            process.WaitForExit();
+            if (process.ExitCode != 0) return null;
+
+            var media = new MediaInfo();
+            bool video = false;
+            int width = 0, height = 0;
+            foreach (var line in (output + "\ncodec_type=end").Split('\n'))
+            {
+                string[] pair = line.Trim().Split('=', 2);
+                if (pair.Length < 2) continue;
+                switch (pair[0])
+                {
+                    case "codec_type":
+                        // A stream ends where the next begins; the first real picture stream counts.
+                        if (video && media.width == 0)
+                        {
+                            media.width = width;
+                            media.height = height;
+                        }
+
+                        video = pair[1] == "video";
+                        width = height = 0;
+                        break;
+                    case "width":
+                        int.TryParse(pair[1], out width);
+                        break;
+                    case "height":
+                        int.TryParse(pair[1], out height);
+                        break;
+                    case "DISPOSITION:attached_pic":
+                        video &= pair[1] == "0";
+                        break;
+                    case "format_name":
+                        media.format = pair[1];
+                        break;
+                    case "duration":
+                        double.TryParse(pair[1], NumberStyles.Float, CultureInfo.InvariantCulture, out media.duration);
+                        break;
+                }
+            }
+
+            return media;
+        }
+
+        public static MediaInfo ProbeBytes(byte[] data)
+        {
+            string path = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllBytes(path, data);
+                return Probe(path);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        /// <summary>The file name a link ends in, for naming placeholder frames.</summary>
+        public static string NameOf(string url)
+        {
+            return Uri.TryCreate(url, UriKind.Absolute, out var uri)
+                ? Path.GetFileName(Uri.UnescapeDataString(uri.AbsolutePath))
+                : Path.GetFileName(url);
+        }
+    }
+}
