@@ -33,7 +33,6 @@ namespace UniVideoExample
             var scene = new Scene(options);
             Console.WriteLine("Actions: click NAME | click queue|remove|persist N | type url|alt-url|title TEXT | submit |");
             Console.WriteLine("         slide seek|volume|speed VALUE | pick backend|3d OPTION | wait SECONDS | quit");
-            scene.Frames(0.1f);
             Console.Write(scene.Screen());
             string line;
             while ((line = Console.ReadLine()) != null)

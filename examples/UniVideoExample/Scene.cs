@@ -94,6 +94,8 @@ namespace UniVideoExample
 
             BuildUI(options);
             BuildPlugins(options);
+            // The first frame starts every component, as entering play mode does.
+            Frames(0.1f);
         }
 
         private static Material NewMaterial(string name)
@@ -158,6 +160,7 @@ namespace UniVideoExample
         private void BuildUI(Options options)
         {
             player.urlInput = NewField("url");
+            player.urlInput.gameObject.SetActive(true);
             player.altUrlInput = NewField("alt-url");
             player.titleInput = NewField("title");
             player.logText = Widget<TMP_Text>("log");

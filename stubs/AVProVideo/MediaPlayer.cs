@@ -100,7 +100,8 @@ namespace RenderHeads.Media.AVProVideo
         public bool OpenMedia(bool autoPlay)
         {
             Reset();
-            string path = MediaPath.Path;
+            string path = MediaPath?.Path;
+            if (string.IsNullOrEmpty(path)) return false;
             m_probe = Task.Run(() => MediaProbe.Probe(path));
             return true;
         }

@@ -114,7 +114,7 @@ namespace UnityEngine.Video
 
         public void Prepare()
         {
-            if (m_probe != null || m_info != null) return;
+            if (m_probe != null || m_info != null || string.IsNullOrEmpty(m_url)) return;
             string probed = m_url;
             m_probe = Task.Run(() => MediaProbe.Probe(probed));
         }
