@@ -100,9 +100,8 @@ namespace RenderHeads.Media.AVProVideo
         public bool OpenMedia(bool autoPlay)
         {
             Reset();
-            string path = MediaPath?.Path;
-            if (string.IsNullOrEmpty(path)) return false;
-            m_probe = Task.Run(() => MediaProbe.Probe(path));
+            string path = MediaPath?.Path ?? "";
+            m_probe = Task.Run(() => MediaProbe.ProbePlayable(path));
             return true;
         }
 

@@ -114,9 +114,9 @@ namespace UnityEngine.Video
 
         public void Prepare()
         {
-            if (m_probe != null || m_info != null || string.IsNullOrEmpty(m_url)) return;
+            if (m_probe != null || m_info != null) return;
             string probed = m_url;
-            m_probe = Task.Run(() => MediaProbe.Probe(probed));
+            m_probe = Task.Run(() => MediaProbe.ProbePlayable(probed));
         }
 
         public void Play()

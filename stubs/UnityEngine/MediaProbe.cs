@@ -19,9 +19,11 @@ namespace UnityEngine
 
     internal static class MediaProbe
     {
-        /// <summary>Null when the input cannot be read as media.</summary>
+        /// <summary>Null when the input cannot be read as media; surrounding whitespace is ignored.</summary>
         public static MediaInfo Probe(string input)
         {
+            input = input.Trim();
+            if (input.Length == 0) return null;
             var info = new ProcessStartInfo("ffprobe")
             {
                 RedirectStandardOutput = true,
@@ -77,6 +79,13 @@ namespace UnityEngine
             }
 
             return media;
+        }
+
+        /// <summary>As Probe, but still images and GIFs, which a video player cannot open, read null.</summary>
+        public static MediaInfo ProbePlayable(string input)
+        {
+            MediaInfo info = Probe(input);
+            return info == null || info.format.EndsWith("_pipe") || info.format == "gif" || info.format == "image2" ? null : info;
         }
 
         public static MediaInfo ProbeBytes(byte[] data)

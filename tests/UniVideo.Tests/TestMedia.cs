@@ -12,7 +12,7 @@ namespace UniVideo.Tests
 {
     /// <summary>
     /// Small media made with ffmpeg, served by an in-process HTTP server on loopback; a query
-    /// ?type=X overrides the Content-Type.
+    /// ?type=X overrides the Content-Type (none sends none), ?fail=get fails GET but not HEAD.
     /// </summary>
     public static class TestMedia
     {
@@ -65,14 +65,16 @@ namespace UniVideo.Tests
                 var context = listener.GetContext();
                 string path = Path.Combine(Folder, context.Request.Url.AbsolutePath.TrimStart('/'));
                 var response = context.Response;
-                if (!File.Exists(path))
+                var query = context.Request.QueryString;
+                if (!File.Exists(path) || (query["fail"] == "get" && context.Request.HttpMethod == "GET"))
                 {
                     response.StatusCode = 404;
                 }
                 else
                 {
                     byte[] data = File.ReadAllBytes(path);
-                    response.ContentType = context.Request.QueryString["type"] ?? types[Path.GetExtension(path)];
+                    if (query["type"] != "none")
+                        response.ContentType = query["type"] ?? types[Path.GetExtension(path)];
                     response.ContentLength64 = data.Length;
                     if (context.Request.HttpMethod != "HEAD")
                         response.OutputStream.Write(data);
