@@ -104,15 +104,17 @@ namespace UniVideo.Tests
         }
 
         [Theory]
-        [InlineData("missing.mp4")]
-        [InlineData("wide.mp4?type=none")]
-        [InlineData("note.txt")]
-        [InlineData("note.txt?type=video/mp4")]
-        [InlineData("anim.gif?fail=get")]
-        [InlineData("https://www.youtube.com/")]
-        public void J8_Failure_TriesAlternateLink(string link)
+        [InlineData("missing.mp4", true)]
+        [InlineData("wide.mp4?type=none", true)]
+        [InlineData("note.txt", true)]
+        [InlineData("note.txt?type=video/mp4", true)]
+        [InlineData("note.txt?type=video/mp4", false)]
+        [InlineData("note.txt?type=image/gif", true)]
+        [InlineData("anim.gif?fail=get", true)]
+        [InlineData("https://www.youtube.com/", true)]
+        public void J8_Failure_TriesAlternateLink(string link, bool avPro)
         {
-            var scene = IdleScene();
+            var scene = IdleScene(avPro);
             scene.Act("type url " + (link.StartsWith("http") ? link : Url(link)), "click alt-url",
                 "type alt-url " + Url("narrow.mp4"), "click send");
 
@@ -145,9 +147,9 @@ namespace UniVideo.Tests
         }
 
         /// <summary>A scene past its start with an empty default link, which ends in the error state.</summary>
-        private static UniVideoExample.Scene IdleScene()
+        private static UniVideoExample.Scene IdleScene(bool avPro = true)
         {
-            var scene = NewScene();
+            var scene = NewScene(avPro: avPro);
             Assert.True(scene.Until(() => scene.player.logText.text == "Error!"));
             return scene;
         }
