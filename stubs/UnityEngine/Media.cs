@@ -108,8 +108,6 @@ namespace UnityEngine.Video
         public bool isPlaying { get; private set; }
         public double time { get; set; }
         public double length => m_info?.duration ?? 0;
-        public uint width => (uint)(m_info?.width ?? 0);
-        public uint height => (uint)(m_info?.height ?? 0);
         public Texture texture { get; private set; }
 
         public void Prepare()

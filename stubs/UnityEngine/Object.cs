@@ -13,11 +13,6 @@ namespace UnityEngine
 
         public virtual string name { get => m_name; set => m_name = value; }
 
-        public override string ToString()
-        {
-            return name;
-        }
-
         /// <summary>
         /// Copies the whole tree of the original's object: value, string and engine-object fields
         /// are copied, references inside the tree point at their copies, and every other field keeps
@@ -190,12 +185,6 @@ namespace UnityEngine
 
         public Transform parent { get; private set; }
         public Vector3 localEulerAngles { get; set; }
-        public int childCount => children.Count;
-
-        public Transform GetChild(int index)
-        {
-            return children[index];
-        }
 
         public void SetParent(Transform newParent)
         {
