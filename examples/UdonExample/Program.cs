@@ -70,8 +70,8 @@ namespace UdonExample
             Debug.Log($"Running {frames} frames of 0.1 s:");
             for (frame = 1; frame <= frames; frame++)
             {
-                EngineLoop.Frame(0.1f);
                 seconds += 0.1f;
+                EngineLoop.Frame(0.1f);
             }
 
             EngineLoop.Quit();
