@@ -171,22 +171,10 @@ namespace RenderHeads.Media.AVProVideo
                 }
             }
 
-            if (m_playing)
+            if (m_playing && MediaProbe.Advance(ref m_time, GetDuration(), m_rate, Loop) && !Loop)
             {
-                m_time += Time.deltaTime * m_rate;
-                if (m_time >= GetDuration())
-                {
-                    if (Loop)
-                    {
-                        m_time = GetDuration() > 0 ? m_time % GetDuration() : 0;
-                    }
-                    else
-                    {
-                        m_time = GetDuration();
-                        m_playing = false;
-                        pending.Add((MediaPlayerEvent.EventType.FinishedPlaying, ErrorCode.None));
-                    }
-                }
+                m_playing = false;
+                pending.Add((MediaPlayerEvent.EventType.FinishedPlaying, ErrorCode.None));
             }
 
             var raised = pending.ToArray();

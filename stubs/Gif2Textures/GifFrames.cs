@@ -3,7 +3,6 @@
 // frame count, frame textures of the GIF's size and each frame's delay in seconds.
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -54,9 +53,9 @@ namespace Gif2Textures
                     return;
                 }
 
-                string delays = Run("ffprobe", "-v", "error", "-select_streams", "v", "-show_entries",
-                    "frame=duration_time,pkt_duration_time", "-of", "csv=p=0", source);
-                Run("ffmpeg", "-v", "error", "-y", "-i", source, "-vsync", "0", Path.Combine(cachePath, "frame_%04d.png"));
+                string delays = MediaProbe.Run("ffprobe", "-v", "error", "-select_streams", "v", "-show_entries",
+                    "frame=duration_time,pkt_duration_time", "-of", "csv=p=0", source) ?? "";
+                MediaProbe.Run("ffmpeg", "-v", "error", "-y", "-i", source, "-vsync", "0", Path.Combine(cachePath, "frame_%04d.png"));
                 var frames = new List<Texture2D>();
                 var frameDelays = new List<float>();
                 foreach (var line in delays.Split('\n').Where(l => l.Trim().Length > 0))
@@ -75,17 +74,6 @@ namespace Gif2Textures
                 UnityEngine.Debug.LogError(e);
                 m_state = LoadingState.Error;
             }
-        }
-
-        private static string Run(string program, params string[] args)
-        {
-            var info = new ProcessStartInfo(program) { RedirectStandardOutput = true, UseShellExecute = false };
-            foreach (var arg in args)
-                info.ArgumentList.Add(arg);
-            using var process = Process.Start(info);
-            string output = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            return output;
         }
 
         public LoadingState GetCurrentLoadingState()

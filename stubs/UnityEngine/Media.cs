@@ -31,7 +31,9 @@ namespace UnityEngine
         public float spatialBlend = 1f;
         public bool loop;
 
-        public float time { get; set; }
+        private double m_time;
+
+        public float time { get => (float)m_time; set => m_time = value; }
         public bool isPlaying { get; private set; }
 
         public void Play()
@@ -51,19 +53,9 @@ namespace UnityEngine
 
         private void Update()
         {
-            if (!isPlaying) return;
-            time += Time.deltaTime;
-            if (time < clip.length) return;
-            if (loop)
-            {
-                time = clip.length > 0 ? time % clip.length : 0f;
-            }
-            else
-            {
-                // At the end of a clip that does not loop, it stops with time left at the length.
-                time = clip.length;
+            // At the end of a clip that does not loop, it stops with time left at the length.
+            if (isPlaying && MediaProbe.Advance(ref m_time, clip.length, 1f, loop) && !loop)
                 isPlaying = false;
-            }
         }
     }
 }
@@ -93,6 +85,7 @@ namespace UnityEngine.Video
         private string m_url = "";
         private Task<MediaInfo> m_probe;
         private MediaInfo m_info;
+        private double m_time;
 
         public string url
         {
@@ -106,7 +99,7 @@ namespace UnityEngine.Video
 
         public bool isPrepared => m_info != null;
         public bool isPlaying { get; private set; }
-        public double time { get; set; }
+        public double time { get => m_time; set => m_time = value; }
         public double length => m_info?.duration ?? 0;
         public Texture texture { get; private set; }
 
@@ -146,23 +139,10 @@ namespace UnityEngine.Video
                     texture = new Texture2D(m_info.width, m_info.height) { name = MediaProbe.NameOf(m_url) };
             }
 
-            if (isPlaying)
+            if (isPlaying && MediaProbe.Advance(ref m_time, length, playbackSpeed, isLooping))
             {
-                time += Time.deltaTime * playbackSpeed;
-                if (time >= length)
-                {
-                    if (isLooping)
-                    {
-                        time = length > 0 ? time % length : 0;
-                    }
-                    else
-                    {
-                        time = length;
-                        isPlaying = false;
-                    }
-
-                    loopPointReached?.Invoke(this);
-                }
+                isPlaying = isLooping;
+                loopPointReached?.Invoke(this);
             }
 
             if (texture != null && renderMode == VideoRenderMode.MaterialOverride && targetMaterialRenderer != null)

@@ -1,5 +1,6 @@
 // Part of the engine stand-in: reads a media file's or link's length, picture size and format with
-// ffprobe (Debian's ffmpeg), for the sound, video, texture and AVPro stand-ins.
+// ffprobe (Debian's ffmpeg), and keeps a play position, for the sound, video, texture, AVPro and GIF
+// stand-ins.
 using System;
 using System.Diagnostics;
 using System.Globalization;
@@ -24,21 +25,10 @@ namespace UnityEngine
         {
             input = input.Trim();
             if (input.Length == 0) return null;
-            var info = new ProcessStartInfo("ffprobe")
-            {
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                UseShellExecute = false
-            };
-            foreach (var arg in new[] { "-v", "error", "-show_entries",
-                         "format=duration,format_name:stream=codec_type,width,height:stream_disposition=attached_pic",
-                         "-of", "default=nw=1", input })
-                info.ArgumentList.Add(arg);
-            using var process = Process.Start(info);
-            string output = process.StandardOutput.ReadToEnd();
-            process.StandardError.ReadToEnd();
-            process.WaitForExit();
-            if (process.ExitCode != 0) return null;
+            string output = Run("ffprobe", "-v", "error", "-show_entries",
+                "format=duration,format_name:stream=codec_type,width,height:stream_disposition=attached_pic",
+                "-of", "default=nw=1", input);
+            if (output == null) return null;
 
             var media = new MediaInfo();
             bool video = false;
@@ -86,6 +76,37 @@ namespace UnityEngine
         {
             MediaInfo info = Probe(input);
             return info == null || info.format.EndsWith("_pipe") || info.format == "gif" || info.format == "image2" ? null : info;
+        }
+
+        /// <summary>Runs an ffmpeg tool; its standard output, or null when it fails.</summary>
+        public static string Run(string program, params string[] args)
+        {
+            var info = new ProcessStartInfo(program)
+            {
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false
+            };
+            foreach (var arg in args)
+                info.ArgumentList.Add(arg);
+            using var process = Process.Start(info);
+            var errors = process.StandardError.ReadToEndAsync();
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            errors.Wait();
+            return process.ExitCode == 0 ? output : null;
+        }
+
+        /// <summary>
+        /// Moves a play position on by one frame; true when it reached the end, where it wraps
+        /// when looping and stays at the end otherwise.
+        /// </summary>
+        public static bool Advance(ref double time, double length, float rate, bool loop)
+        {
+            time += Time.deltaTime * rate;
+            if (time < length) return false;
+            time = !loop ? length : length > 0 ? time % length : 0;
+            return true;
         }
 
         public static MediaInfo ProbeBytes(byte[] data)
