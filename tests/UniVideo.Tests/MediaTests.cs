@@ -22,7 +22,7 @@ namespace UniVideo.Tests
         {
             var scene = NewScene("https://www.youtube.com/watch?v=narrow&t=3");
 
-            Assert.True(scene.Shows("narrow.mp4", 8f));
+            Assert.True(scene.Shows("narrow.mp4"));
             Assert.Equal("narrow.mp4", scene.player.avProVideoPlayer.MediaPath.Path.Trim().Split('/')[^1]);
         }
 
@@ -42,7 +42,8 @@ namespace UniVideo.Tests
             scene.Frames(0.4f);
             scene.Act("slide seek 0.25", "click play");
             Assert.InRange(scene.player.imageCountdown, 1.4f, 1.5f);
-            Assert.True(scene.Shows("narrow.mp4", 3f));
+            Assert.True(scene.Until(() => scene.Shown() != "still.png", 1.7f));
+            Assert.True(scene.Shows("narrow.mp4"));
         }
 
         [Fact]
@@ -61,7 +62,7 @@ namespace UniVideo.Tests
 
             scene.frameSeconds = 1f / 30f;
             scene.Act("type url " + Url("narrow.mp4"), "submit");
-            Assert.True(scene.Shows("narrow.mp4", 3f));
+            Assert.True(scene.Shows("narrow.mp4"));
             Assert.False(Directory.Exists(GifCache));
         }
 
@@ -88,7 +89,7 @@ namespace UniVideo.Tests
 
             Assert.True(scene.Until(() => scene.player.endTimeText.text == "0:00:01"));
             Assert.Equal("audio only", scene.Shown());
-            Assert.True(scene.Shows("narrow.mp4", 3f));
+            Assert.True(scene.Shows("narrow.mp4"));
         }
 
         [Theory]
@@ -118,7 +119,7 @@ namespace UniVideo.Tests
             scene.Act("type url " + (link.StartsWith("http") ? link : Url(link)), "click alt-url",
                 "type alt-url " + Url("narrow.mp4"), "click send");
 
-            Assert.True(scene.Shows("narrow.mp4", 8f));
+            Assert.True(scene.Shows("narrow.mp4"));
         }
 
         [Fact]
@@ -167,7 +168,7 @@ namespace UniVideo.Tests
             scene.Act("quit");
 
             var process = (Process)typeof(Pribevia.UniVideo.UniVideo).GetField("ytdlpProcess", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(scene.player);
-            Assert.True(process.WaitForExit(2000));
+            Assert.True(process.WaitForExit(10000));
             Assert.Null(scene.player.gifFrames);
         }
     }

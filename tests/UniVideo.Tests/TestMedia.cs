@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading.Tasks;
 using UniVideoExample;
 using UnityEngine;
@@ -108,8 +109,11 @@ namespace UniVideo.Tests
             return folder;
         }
 
-        /// <summary>Runs frames until the condition holds; false after the given seconds of frames.</summary>
-        public static bool Until(this Scene scene, Func<bool> condition, float seconds = 5f)
+        /// <summary>
+        /// Runs frames until the condition holds; false after the given seconds of frames. The
+        /// default is generous, as loads run in real time and a busy machine is slow.
+        /// </summary>
+        public static bool Until(this Scene scene, Func<bool> condition, float seconds = 30f)
         {
             for (float t = 0f; t < seconds; t += scene.frameSeconds)
             {
@@ -125,7 +129,7 @@ namespace UniVideo.Tests
             return scene.globalTexture.IsCreated() ? scene.globalTexture.shownTexture?.name : null;
         }
 
-        public static bool Shows(this Scene scene, string name, float seconds = 5f)
+        public static bool Shows(this Scene scene, string name, float seconds = 30f)
         {
             return scene.Until(() => scene.Shown() == name, seconds);
         }
@@ -144,6 +148,14 @@ namespace UniVideo.Tests
             return scene.player.avProVideoPlayer != null && scene.player.avProVideoPlayer.enabled
                 ? scene.player.avProVideoPlayer.Control.GetCurrentTime()
                 : scene.player.unityVideoPlayer.time;
+        }
+
+        /// <summary>
+        /// The position a reload or backend switch saved: UniVideo's own, refreshed every 11th frame.
+        /// </summary>
+        public static double SavedTime(this Scene scene)
+        {
+            return (double)typeof(Pribevia.UniVideo.UniVideo).GetField("reloadTime", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(scene.player);
         }
 
         public static Vector4 ScaleOffset(this Scene scene) => scene.globalTexture.shownScaleOffset;

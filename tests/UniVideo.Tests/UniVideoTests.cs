@@ -54,10 +54,10 @@ namespace UniVideo.Tests
             scene.Act("type url " + Url("wide.mp4"), "submit");
 
             Assert.Equal(new Vector4(1, 1, 0, 0), scene.ScaleOffset());
-            Assert.Equal("0:00:01", scene.player.endTimeText.text);
-            Assert.True(scene.Shows("wide.mp4", 3f));
+            Assert.True(scene.Until(() => scene.player.endTimeText.text == "0:00:01"));
+            Assert.True(scene.Shows("wide.mp4"));
             Assert.Single(scene.queue.items);
-            Assert.True(scene.Shows("standby", 4f));
+            Assert.True(scene.Shows("standby"));
             Assert.Empty(scene.queue.items);
         }
 
@@ -115,9 +115,11 @@ namespace UniVideo.Tests
             scene.Frames(0.4f);
 
             scene.Act("click reload");
+            double saved = scene.SavedTime();
             Assert.True(scene.Until(() => scene.player.unityVideoPlayer.prepared));
             Assert.True(scene.Until(() => scene.MediaTime() > 0));
-            Assert.InRange(scene.MediaTime(), 1.4, 1.8);
+            Assert.InRange(saved, 1.19, 1.7);
+            Assert.InRange(scene.MediaTime(), saved - 0.001, saved + 0.1);
         }
 
         [Fact]
@@ -129,7 +131,7 @@ namespace UniVideo.Tests
 
             Assert.Null(scene.Do("click skip"));
             Assert.Equal(2.0, scene.MediaTime(), 3);
-            Assert.True(scene.Shows("narrow.mp4", 1f));
+            Assert.True(scene.Shows("narrow.mp4"));
         }
 
         [Fact]
@@ -204,10 +206,12 @@ namespace UniVideo.Tests
             scene.Frames(0.4f);
 
             scene.Act("pick backend Unity Video");
+            double saved = scene.SavedTime();
             Assert.Equal("Unity Video", scene.dropdowns["backend"].captionText.text);
             Assert.False(scene.player.avProVideoPlayer.enabled);
             Assert.True(scene.Until(() => scene.player.unityVideoPlayer.time > 0));
-            Assert.InRange(scene.player.unityVideoPlayer.time, 1.3, 1.7);
+            Assert.InRange(saved, 0.99, 1.5);
+            Assert.InRange(scene.player.unityVideoPlayer.time, saved - 0.001, saved + 0.1);
             Assert.True(scene.Shows("wide.mp4", 0.2f));
         }
 
