@@ -226,6 +226,10 @@ namespace Pribevia.UniVideo
         private void UnityVideoPlayer_errorReceived(VideoPlayer source, string message)
         {
             Debug.Log("Unity Video Error: " + message);
+            loadSpinner = false;
+            loadingSlider.gameObject.SetActive(false);
+            urlInputButton.gameObject.SetActive(true);
+
             if (altVideoURL != "" && !alturlAttempt)
             {
                 Debug.Log("attempting alt url");
@@ -334,6 +338,10 @@ namespace Pribevia.UniVideo
                     {
                         Debug.Log("Unknown Video Error");
                     }
+
+                    loadSpinner = false;
+                    loadingSlider.gameObject.SetActive(false);
+                    urlInputButton.gameObject.SetActive(true);
 
                     // Every error code, including None, falls through to the single alternate-URL
                     // retry.

@@ -160,7 +160,6 @@ namespace UniVideoExample
         private void BuildUI(Options options)
         {
             player.urlInput = NewField("url");
-            player.urlInput.gameObject.SetActive(true);
             player.altUrlInput = NewField("alt-url");
             player.titleInput = NewField("title");
             player.logText = Widget<TMP_Text>("log");

@@ -31,7 +31,7 @@ namespace UniVideo.Tests
         {
             var scene = NewScene(Url("still.png"));
             Assert.True(scene.Shows("still.png"));
-            scene.Act("type url " + Url("narrow.mp4"), "submit");
+            scene.Act("click url", "type url " + Url("narrow.mp4"), "submit");
             Assert.Equal(new Vector4(1f, 2.25f, 0f, -0.625f), scene.ScaleOffset());
 
             scene.Act("click pause");
@@ -61,7 +61,7 @@ namespace UniVideo.Tests
             Assert.Equal("frame_0004.png", scene.Shown());
 
             scene.frameSeconds = 1f / 30f;
-            scene.Act("type url " + Url("narrow.mp4"), "submit");
+            scene.Act("click url", "type url " + Url("narrow.mp4"), "submit");
             Assert.True(scene.Shows("narrow.mp4"));
             Assert.False(Directory.Exists(GifCache));
         }
@@ -84,11 +84,10 @@ namespace UniVideo.Tests
         public void J7_Audio_ShowsAudioTexture_ThenNextAfterItsEnd(bool avPro)
         {
             var scene = NewScene(Url("tone.wav"), avPro: avPro);
-            Assert.True(scene.Shows("audio only"));
-            scene.Act("type url " + Url("narrow.mp4"), "submit");
-
             Assert.True(scene.Until(() => scene.player.endTimeText.text == "0:00:01"));
             Assert.Equal("audio only", scene.Shown());
+            scene.Act("click url", "type url " + Url("narrow.mp4"), "submit");
+
             Assert.True(scene.Shows("narrow.mp4"));
         }
 
@@ -122,13 +121,28 @@ namespace UniVideo.Tests
             Assert.True(scene.Shows("narrow.mp4"));
         }
 
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void BackendError_ShowsLinkButtonAgain_ThenTypedLinkPlays(bool avPro)
+        {
+            var scene = IdleScene(avPro);
+            scene.Act("type url " + Url("note.txt?type=video/mp4"), "submit");
+            Assert.True(scene.Until(() => scene.buttons["url"].gameObject.activeSelf && scene.Shown() == "error"));
+
+            // The failed entry stays at the queue's head until skipped.
+            scene.Act("click skip", "click url", "type url " + Url("narrow.mp4"), "submit");
+            Assert.True(scene.Shows("narrow.mp4"));
+        }
+
         [Fact]
         public void AlternateLink_TriedOnlyOnce_ThenErrorUntilNextLink()
         {
             var scene = NewScene(Url("missing.mp4"), Url("missing2.mp4"));
-            Assert.True(scene.Until(() => scene.player.logText.text == "Error!" && scene.Shown() == "error"));
+            Assert.True(scene.Until(() => scene.player.logText.text == "Error!" && scene.Shown() == "error" &&
+                                          scene.buttons["url"].gameObject.activeSelf));
 
-            scene.Act("type url " + Url("missing3.mp4"), "click alt-url", "type alt-url " + Url("narrow.mp4"), "click send");
+            scene.Act("click skip", "click url", "type url " + Url("missing3.mp4"), "click alt-url", "type alt-url " + Url("narrow.mp4"), "click send");
             Assert.True(scene.Shows("narrow.mp4"));
         }
 
@@ -147,14 +161,6 @@ namespace UniVideo.Tests
             Assert.True(scene.Until(() => scene.player.logText.text == log));
         }
 
-        /// <summary>A scene past its start with an empty default link, which ends in the error state.</summary>
-        private static UniVideoExample.Scene IdleScene(bool avPro = true)
-        {
-            var scene = NewScene(avPro: avPro);
-            Assert.True(scene.Until(() => scene.player.logText.text == "Error!"));
-            return scene;
-        }
-
         [Fact]
         public void J16_Quit_KillsRunningYtdlp_AndFreesGifFrames()
         {
@@ -164,7 +170,7 @@ namespace UniVideo.Tests
             var scene = NewScene(Url("anim.gif"));
             Assert.True(scene.Shows("frame_0001.png"));
             scene.player.ytdlpLocation = slow;
-            scene.Act("type url https://youtu.be/narrow", "submit", "click skip");
+            scene.Act("click url", "type url https://youtu.be/narrow", "submit", "click skip");
             scene.Act("quit");
 
             var process = (Process)typeof(Pribevia.UniVideo.UniVideo).GetField("ytdlpProcess", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(scene.player);

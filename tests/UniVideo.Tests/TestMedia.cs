@@ -101,6 +101,18 @@ namespace UniVideo.Tests
             }) { realTimeFactor = 0.5f };
         }
 
+        /// <summary>
+        /// A scene past its start with an empty default link, which ends in the error state, and
+        /// the link field shown.
+        /// </summary>
+        public static Scene IdleScene(bool avPro = true)
+        {
+            var scene = NewScene(avPro: avPro);
+            Xunit.Assert.True(scene.Until(() => scene.player.logText.text == "Error!"));
+            scene.Act("click url");
+            return scene;
+        }
+
         private static string RepoRoot()
         {
             string folder = AppContext.BaseDirectory;

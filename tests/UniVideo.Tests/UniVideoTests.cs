@@ -51,7 +51,7 @@ namespace UniVideo.Tests
         {
             var scene = NewScene(Url("narrow.mp4"), avPro: avPro);
             Assert.True(scene.Shows("narrow.mp4"));
-            scene.Act("type url " + Url("wide.mp4"), "submit");
+            scene.Act("click url", "type url " + Url("wide.mp4"), "submit");
 
             Assert.Equal(new Vector4(1, 1, 0, 0), scene.ScaleOffset());
             Assert.True(scene.Until(() => scene.player.endTimeText.text == "0:00:01"));
@@ -99,7 +99,7 @@ namespace UniVideo.Tests
         {
             var scene = NewScene(Url("wide.mp4"));
             Assert.True(scene.Shows("wide.mp4"));
-            scene.Act("type url " + Url("narrow.mp4"), "submit");
+            scene.Act("click url", "type url " + Url("narrow.mp4"), "submit");
 
             scene.Act("click stop");
             Assert.True(scene.Shows("standby"));
@@ -127,7 +127,7 @@ namespace UniVideo.Tests
         {
             var scene = NewScene(Url("wide.mp4"), avPro: false);
             Assert.True(scene.Shows("wide.mp4"));
-            scene.Act("type url " + Url("narrow.mp4"), "submit");
+            scene.Act("click url", "type url " + Url("narrow.mp4"), "submit");
 
             Assert.Null(scene.Do("click skip"));
             Assert.Equal(2.0, scene.MediaTime(), 3);
@@ -156,8 +156,7 @@ namespace UniVideo.Tests
         [Fact]
         public void J11_LinkEntry_SendShownWithText_QueuesWithAltAndTitle()
         {
-            var scene = NewScene();
-            scene.Frames(1.2f);
+            var scene = IdleScene();
             Assert.NotNull(scene.Do("type title x"));
 
             Assert.False(scene.buttons["send"].gameObject.activeSelf);
@@ -175,9 +174,8 @@ namespace UniVideo.Tests
         [Fact]
         public void J11_WithoutQueue_PlaysAtOnce()
         {
-            var scene = NewScene();
+            var scene = IdleScene();
             scene.player.queue = null;
-            scene.Frames(1.2f);
 
             scene.Act("type url " + Url("narrow.mp4"), "submit");
             Assert.True(scene.Shows("narrow.mp4"));
@@ -187,9 +185,7 @@ namespace UniVideo.Tests
         public void J11_J18_TypedPlaylistLink_StartsWhenIdle()
         {
             string list = Write("typed.playlist", $"{Url("narrow.mp4")}\n{Url("wide.mp4")}\n");
-            var scene = NewScene();
-            scene.Frames(1.2f);
-
+            var scene = IdleScene();
             scene.Act("type url " + list);
             Assert.Null(scene.Do("submit"));
             Assert.Equal("Playlist Loaded", scene.player.logText.text);
@@ -264,7 +260,7 @@ namespace UniVideo.Tests
         {
             var scene = NewScene(Url("wide.mp4"));
             Assert.True(scene.Shows("wide.mp4"));
-            scene.Act("type url " + Url("narrow.mp4"), "submit");
+            scene.Act("click url", "type url " + Url("narrow.mp4"), "submit");
             scene.Act("click url", "type url " + Url("wide.mp4") + "?v=3", "submit");
             scene.Frames(0.8f);
             Assert.InRange(scene.queue.items[0].progressSlider.value, 0.3f, 0.7f);
@@ -283,7 +279,7 @@ namespace UniVideo.Tests
         {
             var scene = NewScene(Url("narrow.mp4"));
             Assert.True(scene.Shows("narrow.mp4"));
-            scene.Act("type url " + Url("wide.mp4"), "submit", "click persist 1");
+            scene.Act("click url", "type url " + Url("wide.mp4"), "submit", "click persist 1");
 
             scene.queue.FinishedCurrent(false);
             Assert.Equal(new[] { Url("wide.mp4"), Url("narrow.mp4") }, scene.queue.items.Select(i => i.mainUrl));
