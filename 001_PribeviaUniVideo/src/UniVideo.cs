@@ -258,8 +258,9 @@ namespace Pribevia.UniVideo
                 isPlayerSwitch = false;
             }
 
-            // Pause and stop states from before a backend switch are reapplied after start; these
-            // go through the lock check in PauseButton and StopButton.
+            // Pause and stop states from before a backend switch are reapplied after start; the
+            // pause goes through the lock check in PauseButton, and the stop is restored as
+            // StopButton does it but keeps the queue's head.
             if (wasPaused)
             {
                 PauseButton();
@@ -268,7 +269,9 @@ namespace Pribevia.UniVideo
 
             if (wasStopped)
             {
-                StopButton();
+                pauseButton.SetActive(false);
+                playButton.SetActive(true);
+                unityVideoPlayer.Stop();
                 wasStopped = false;
             }
 
@@ -377,7 +380,10 @@ namespace Pribevia.UniVideo
 
                     if (wasStopped)
                     {
-                        StopButton();
+                        pauseButton.SetActive(false);
+                        playButton.SetActive(true);
+                        avProVideoPlayer.Stop();
+                        avProVideoPlayer.CloseMedia();
                         wasStopped = false;
                     }
 
@@ -687,6 +693,9 @@ namespace Pribevia.UniVideo
                 {
                     gifLoading = false;
                     gifLoaded = true;
+                    // No player starts for a GIF, so a reload's saved position is not left for the
+                    // next link.
+                    isReload = false;
                     imagePause = false;
                     loadSpinner = false;
                     logText.text = "GIF";
@@ -1318,6 +1327,9 @@ namespace Pribevia.UniVideo
                 // Download Successful
                 downloadedImage = ((DownloadHandlerTexture) request.downloadHandler).texture;
                 imageLoaded = true;
+                // No player starts for an image, so a reload's saved position is not left for the
+                // next link.
+                isReload = false;
                 imagePause = false;
                 logText.text = "Image";
                 logTextCache = logText.text;
@@ -1528,8 +1540,8 @@ namespace Pribevia.UniVideo
         }
 
         /// <summary>
-        /// Saves the position before restarting; isReload is set after PlayVideo so the start
-        /// handler seeks back to it.
+        /// Saves the position before restarting, 0 for a link still loading; isReload is set after
+        /// PlayVideo so the start handler seeks back to it.
         /// </summary>
         public void ReloadButton()
         {
@@ -1538,7 +1550,7 @@ namespace Pribevia.UniVideo
                 return;
             }
 
-            reloadTime = mediaTime;
+            reloadTime = videoPlaying ? mediaTime : 0;
             if (useAVPro)
             {
                 avProVideoPlayer.Stop();
@@ -1944,9 +1956,10 @@ namespace Pribevia.UniVideo
             if (videoPlayerDropdown.options[index].text == "AVPro")
             {
                 // Current pause and stop state is saved before the reload so the start handler can
-                // restore it on the new backend.
+                // restore it on the new backend; only a player stopped after playing counts as
+                // stopped, not a link still loading or an image or GIF.
                 wasPaused = isPaused;
-                wasStopped = isStopped;
+                wasStopped = isStopped && videoPlaying && !(imageLoaded || gifLoaded);
                 unityVideoPlayer.SetEnabled(false);
                 avProVideoPlayer.enabled = true;
                 avProAudioOutput.enabled = true;
@@ -1969,7 +1982,7 @@ namespace Pribevia.UniVideo
             if (videoPlayerDropdown.options[index].text == "Unity Video")
             {
                 wasPaused = isPaused;
-                wasStopped = isStopped;
+                wasStopped = isStopped && videoPlaying && !(imageLoaded || gifLoaded);
                 unityVideoPlayer.SetEnabled(true);
                 avProVideoPlayer.enabled = false;
                 avProAudioOutput.enabled = false;

@@ -54,7 +54,8 @@ namespace Pribevia.UniVideo
         }
 
         /// <summary>
-        /// The first play after prepare raises started; a play after pause raises unpaused.
+        /// A play after pause raises unpaused; the first play after prepare raises started on the
+        /// next Update.
         /// </summary>
         public void Play()
         {
@@ -62,17 +63,23 @@ namespace Pribevia.UniVideo
             if (!videoPlayer.isPlaying)
                 return;
 
-            if (!m_started)
+            if (m_started && m_paused)
+                unpaused?.Invoke(videoPlayer);
+
+            m_paused = false;
+        }
+
+        /// <summary>
+        /// Raises started once the player has begun playing after prepare, as a player raises its
+        /// own events.
+        /// </summary>
+        private void Update()
+        {
+            if (!m_started && videoPlayer.isPlaying)
             {
                 m_started = true;
                 started?.Invoke(videoPlayer);
             }
-            else if (m_paused)
-            {
-                unpaused?.Invoke(videoPlayer);
-            }
-
-            m_paused = false;
         }
 
         public void Pause()

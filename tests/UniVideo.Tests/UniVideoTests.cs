@@ -212,6 +212,64 @@ namespace UniVideo.Tests
         }
 
         [Fact]
+        public void J12_SwitchWhileNextEntryLoads_PlaysItFromItsStart()
+        {
+            var scene = NewScene(Url("wide.mp4"));
+            Assert.True(scene.Shows("wide.mp4"));
+            scene.Act("click url", "type url " + Url("narrow.mp4"), "submit");
+            Assert.True(scene.Until(() => scene.queue.items.Count == 1));
+
+            scene.Act("pick backend Unity Video");
+            Assert.True(scene.Shows("narrow.mp4"));
+            Assert.InRange(scene.MediaTime(), 0, 0.2);
+            Assert.Single(scene.queue.items);
+        }
+
+        [Fact]
+        public void J12_SwitchAfterStop_KeepsQueueAndStaysStopped()
+        {
+            var scene = NewScene(Url("wide.mp4"));
+            Assert.True(scene.Shows("wide.mp4"));
+            scene.Act("click url", "type url " + Url("narrow.mp4"), "submit", "click stop");
+
+            scene.Act("pick backend Unity Video");
+            Assert.True(scene.Until(() => scene.buttons["url"].gameObject.activeSelf));
+            Assert.True(scene.Shows("standby"));
+            Assert.Equal(Url("narrow.mp4"), scene.queue.items.Single().mainUrl);
+            Assert.True(scene.buttons["play"].gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void J12_SwitchWhileImageShows_ThenQueuedVideoPlaysFromItsStart()
+        {
+            var scene = NewScene(Url("narrow.mp4"));
+            Assert.True(scene.Shows("narrow.mp4"));
+            scene.Act("click url", "type url " + Url("still.png"), "submit", "click url", "type url " + Url("wide.mp4"), "submit");
+            Assert.True(scene.Shows("still.png"));
+            scene.Frames(0.9f);
+
+            scene.Act("pick backend Unity Video");
+            Assert.True(scene.Shows("wide.mp4"));
+            Assert.InRange(scene.MediaTime(), 0, 0.2);
+        }
+
+        [Fact]
+        public void J12_SwitchWhilePaused_ShowsPlay_ThenGoesOnFromSavedTime()
+        {
+            var scene = NewScene(Url("wide.mp4"));
+            Assert.True(scene.Shows("wide.mp4"));
+            scene.Act("slide seek 0.25", "click pause");
+            scene.Frames(0.4f);
+
+            scene.Act("pick backend Unity Video");
+            double saved = scene.SavedTime();
+            Assert.True(scene.Until(() => scene.buttons["url"].gameObject.activeSelf));
+            scene.Act("click play");
+            scene.Frames(0.3f);
+            Assert.InRange(scene.MediaTime(), saved + 0.25, saved + 0.4);
+        }
+
+        [Fact]
         public void J13_3DModeAndWidth_EncodeM30WithSignForFullWidth()
         {
             var scene = NewScene(Url("wide.mp4"));
