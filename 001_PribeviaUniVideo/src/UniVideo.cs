@@ -706,8 +706,8 @@ namespace Pribevia.UniVideo
                 }
                 else if (gifState == GifFrames.LoadingState.Error)
                 {
-                    // Dropping the failed frames lets ResetFrame skip disposal on the next load.
-                    m_GifFrames = null;
+                    // The failed frames are disposed and dropped, so the next load has none to reset.
+                    ResetFrame();
                     gifLoading = false;
                     gifLoaded = false;
                     loadSpinner = false;
@@ -813,7 +813,11 @@ namespace Pribevia.UniVideo
                             };
                         }
                         // The process runs detached; its output is read only after waitTime and
-                        // HasExited, in the videoReady step.
+                        // HasExited, in the videoReady step. A previous one's output is no longer
+                        // wanted.
+                        if (ytdlpProcess != null && !ytdlpProcess.HasExited)
+                            ytdlpProcess.Kill();
+                        ytdlpProcess?.Dispose();
                         ytdlpProcess = Process.Start(ytdlpinfo);
                         loadingSlider.value = 0.4f;
                         videoGoing = true;
@@ -869,7 +873,7 @@ namespace Pribevia.UniVideo
                     logText.text = "Loading...";
                         logTextCache = logText.text;
                     // Get the result from the process's standard output
-                    videoURLRes = ytdlpProcess.StandardOutput.ReadToEnd();
+                    videoURLRes = ytdlpProcess.StandardOutput.ReadToEnd().Trim();
                     UnityEngine.Debug.Log("ytdlp result: " + videoURLRes);
                     UnityEngine.Debug.Log("ytdlp error: " + ytdlpProcess.StandardError.ReadToEnd());
 
@@ -1060,11 +1064,13 @@ namespace Pribevia.UniVideo
                 !videoURL.ToLower().Contains(".m3u8"))
             {
                 // Check media type first
-                var webRequest = UnityWebRequest.Head(videoURL);
+                using var webRequest = UnityWebRequest.Head(videoURL);
+                webRequest.timeout = 10;
                 webRequest.SendWebRequest();
 
                 // Busy-waits on the main thread until the HEAD request finishes, freezing the
-                // frame for the length of the request.
+                // frame for the length of the request; a server that never answers is given up
+                // after the timeout.
                 while (!webRequest.isDone && string.IsNullOrEmpty(webRequest.error))
                 {
                 }
@@ -1258,7 +1264,7 @@ namespace Pribevia.UniVideo
 
             loadingSlider.value = 0.4f;
 
-            var webRequest =
+            using var webRequest =
                 UnityWebRequestMultimedia.GetAudioClip(url, myAudioType);
             webRequest.SendWebRequest();
 
@@ -1311,7 +1317,7 @@ namespace Pribevia.UniVideo
         IEnumerator LoadImage(string MediaUrl)
         {
             loadingSlider.value = 0.6f;
-            UnityWebRequest request = UnityWebRequestTexture.GetTexture(MediaUrl);
+            using UnityWebRequest request = UnityWebRequestTexture.GetTexture(MediaUrl);
             yield return request.SendWebRequest();
 
             if (request.result == UnityWebRequest.Result.ProtocolError ||
@@ -1351,7 +1357,7 @@ namespace Pribevia.UniVideo
             // A URL that fails to parse leaves uri null, and the next line then throws.
             Uri.TryCreate(MediaUrl, UriKind.Absolute, out uri);
 
-            var webRequest = UnityWebRequest.Get(uri.AbsoluteUri);
+            using var webRequest = UnityWebRequest.Get(uri.AbsoluteUri);
             webRequest.SendWebRequest();
 
             while (!webRequest.isDone && string.IsNullOrEmpty(webRequest.error))

@@ -4,11 +4,12 @@ using System;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace UnityEngine.Networking
 {
-    public class UnityWebRequest
+    public class UnityWebRequest : IDisposable
     {
         public enum Result
         {
@@ -19,7 +20,9 @@ namespace UnityEngine.Networking
             DataProcessingError
         }
 
-        private static readonly HttpClient client = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+        // As in Unity, a request waits for ever unless its own timeout is set.
+        private static readonly HttpClient client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
+        private readonly CancellationTokenSource cancel = new CancellationTokenSource();
         private readonly Dictionary<string, string> headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private readonly string method;
         private volatile bool m_done;
@@ -38,6 +41,9 @@ namespace UnityEngine.Networking
         public string error => m_error;
         public Result result { get; private set; }
 
+        /// <summary>Seconds after which the request is aborted; 0 waits for ever.</summary>
+        public int timeout { get; set; }
+
         public static UnityWebRequest Head(string uri) => new UnityWebRequest(uri, "HEAD", null);
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, "GET", new DownloadHandler());
 
@@ -49,6 +55,8 @@ namespace UnityEngine.Networking
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
+            if (timeout > 0)
+                cancel.CancelAfter(TimeSpan.FromSeconds(timeout));
             Task.Run(Send);
             return new UnityWebRequestAsyncOperation(this);
         }
@@ -58,7 +66,7 @@ namespace UnityEngine.Networking
             string failure = null;
             try
             {
-                using var response = client.Send(new HttpRequestMessage(new HttpMethod(method), url));
+                using var response = client.Send(new HttpRequestMessage(new HttpMethod(method), url), cancel.Token);
                 lock (headers)
                 {
                     foreach (var header in response.Headers)
@@ -67,7 +75,7 @@ namespace UnityEngine.Networking
                         headers[header.Key] = string.Join(", ", header.Value);
                 }
 
-                byte[] data = response.Content.ReadAsByteArrayAsync().Result;
+                byte[] data = response.Content.ReadAsByteArrayAsync(cancel.Token).Result;
                 if (!response.IsSuccessStatusCode)
                 {
                     result = Result.ProtocolError;
@@ -92,6 +100,9 @@ namespace UnityEngine.Networking
             m_error = failure;
             m_done = true;
         }
+
+        /// <summary>Aborts the request if it is still running.</summary>
+        public void Dispose() => cancel.Cancel();
     }
 
     public class UnityWebRequestAsyncOperation : AsyncOperation

@@ -1,7 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Threading.Tasks;
 using UnityEngine;
 using Xunit;
 using static UniVideo.Tests.TestMedia;
@@ -23,7 +26,7 @@ namespace UniVideo.Tests
             var scene = NewScene("https://www.youtube.com/watch?v=narrow&t=3");
 
             Assert.True(scene.Shows("narrow.mp4"));
-            Assert.Equal("narrow.mp4", scene.player.avProVideoPlayer.MediaPath.Path.Trim().Split('/')[^1]);
+            Assert.Equal(Url("narrow.mp4"), scene.player.avProVideoPlayer.MediaPath.Path);
         }
 
         [Fact]
@@ -133,6 +136,22 @@ namespace UniVideo.Tests
             // The failed entry stays at the queue's head until skipped.
             scene.Act("click skip", "click url", "type url " + Url("narrow.mp4"), "submit");
             Assert.True(scene.Shows("narrow.mp4"));
+        }
+
+        [Fact]
+        public void StalledServer_LinkCheckGivesUp_ThenAlternatePlays()
+        {
+            // Takes the connection but never answers.
+            var stalled = new TcpListener(IPAddress.Loopback, 0);
+            stalled.Start();
+            var scene = IdleScene();
+            scene.Act($"type url http://127.0.0.1:{((IPEndPoint)stalled.LocalEndpoint).Port}/slow.mp4", "click alt-url",
+                "type alt-url " + Url("narrow.mp4"));
+
+            var sent = Task.Run(() => scene.Act("click send"));
+            Assert.True(sent.Wait(TimeSpan.FromSeconds(60)));
+            Assert.True(scene.Shows("narrow.mp4"));
+            stalled.Stop();
         }
 
         [Fact]
