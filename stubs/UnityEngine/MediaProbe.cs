@@ -20,10 +20,9 @@ namespace UnityEngine
 
     internal static class MediaProbe
     {
-        /// <summary>Null when the input cannot be read as media; surrounding whitespace is ignored.</summary>
+        /// <summary>Null when the input cannot be read as media.</summary>
         public static MediaInfo Probe(string input)
         {
-            input = input.Trim();
             if (input.Length == 0) return null;
             string output = Run("ffprobe", "-v", "error", "-show_entries",
                 "format=duration,format_name:stream=codec_type,width,height:stream_disposition=attached_pic",
