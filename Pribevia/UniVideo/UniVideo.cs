@@ -1314,10 +1314,10 @@ namespace Pribevia.UniVideo
         /// Unlike the audio and GIF loaders, a failed image does not try the alternate URL or set
         /// the error flag.
         /// </summary>
-        IEnumerator LoadImage(string MediaUrl)
+        IEnumerator LoadImage(string mediaUrl)
         {
             loadingSlider.value = 0.6f;
-            using UnityWebRequest request = UnityWebRequestTexture.GetTexture(MediaUrl);
+            using UnityWebRequest request = UnityWebRequestTexture.GetTexture(mediaUrl);
             yield return request.SendWebRequest();
 
             if (request.result == UnityWebRequest.Result.ProtocolError ||
@@ -1348,14 +1348,14 @@ namespace Pribevia.UniVideo
         /// <summary>
         /// Any previous GIF frames are disposed before the new download starts.
         /// </summary>
-        IEnumerator LoadGif(string MediaUrl)
+        IEnumerator LoadGif(string mediaUrl)
         {
             ResetFrame();
-            Stream glfStream = null;
+            Stream gifStream = null;
 
             Uri uri;
             // A URL that fails to parse leaves uri null, and the next line then throws.
-            Uri.TryCreate(MediaUrl, UriKind.Absolute, out uri);
+            Uri.TryCreate(mediaUrl, UriKind.Absolute, out uri);
 
             using var webRequest = UnityWebRequest.Get(uri.AbsoluteUri);
             webRequest.SendWebRequest();
@@ -1369,17 +1369,17 @@ namespace Pribevia.UniVideo
                 webRequest.result != UnityWebRequest.Result.ConnectionError)
             {
                 // Successfully Downloaded
-                glfStream = new MemoryStream(webRequest.downloadHandler.data);
+                gifStream = new MemoryStream(webRequest.downloadHandler.data);
             }
 
-            if (glfStream != null)
+            if (gifStream != null)
             {
                 loadingSlider.value = 0.4f;
-                CreateGifFrames(glfStream);
+                CreateGifFrames(gifStream);
             }
             else
             {
-                UnityEngine.Debug.LogWarning("Can't open Gif file \"" + MediaUrl + "\" for object: " +
+                UnityEngine.Debug.LogWarning("Can't open Gif file \"" + mediaUrl + "\" for object: " +
                                              this.gameObject.name);
                 loadSpinner = false;
                 loadingSlider.gameObject.SetActive(false);
@@ -1402,7 +1402,7 @@ namespace Pribevia.UniVideo
         /// Atlas is off so each frame is its own texture; frames are cached under the temp cache
         /// path that Update, StopButton and SkipButton delete.
         /// </summary>
-        void CreateGifFrames(Stream glfStream)
+        void CreateGifFrames(Stream gifStream)
         {
             m_GifFrames = new GifFrames();
             GifFrames.Config config = new GifFrames.Config()
@@ -1413,7 +1413,7 @@ namespace Pribevia.UniVideo
             Debug.Log("GIF Cache Path: " + cachePath);
             config.CacheTextureToPath = cachePath;
             loadingSlider.value = 0.6f;
-            m_GifFrames.LoadAsync(glfStream, config);
+            m_GifFrames.LoadAsync(gifStream, config);
         }
 
         public void ResetFrame()
