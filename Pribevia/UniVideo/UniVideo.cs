@@ -771,8 +771,8 @@ namespace Pribevia.UniVideo
                     // youtube-dl.exe or alternative tool
                     try
                     {
-                        UnityEngine.Debug.Log("Using ytdlp path: " + (((!string.IsNullOrEmpty(ytdlpLocation)) &&
-                                                                       File.Exists(ytdlpLocation))
+                        Debug.Log("Using ytdlp path: " + (((!string.IsNullOrEmpty(ytdlpLocation)) &&
+                                                           File.Exists(ytdlpLocation))
                             ? ytdlpLocation
                             : defaultX86YTDLPLoc));
                         ProcessStartInfo ytdlpinfo = null;
@@ -874,8 +874,8 @@ namespace Pribevia.UniVideo
                         logTextCache = logText.text;
                     // Get the result from the process's standard output
                     videoURLRes = ytdlpProcess.StandardOutput.ReadToEnd().Trim();
-                    UnityEngine.Debug.Log("ytdlp result: " + videoURLRes);
-                    UnityEngine.Debug.Log("ytdlp error: " + ytdlpProcess.StandardError.ReadToEnd());
+                    Debug.Log("ytdlp result: " + videoURLRes);
+                    Debug.Log("ytdlp error: " + ytdlpProcess.StandardError.ReadToEnd());
 
                     videoReady = true;
                     loadingSlider.value = 0.7f;
@@ -1291,8 +1291,8 @@ namespace Pribevia.UniVideo
             }
             else
             {
-                UnityEngine.Debug.LogWarning("Can't open audio file \"" + url + "\" for object: " +
-                                             this.gameObject.name);
+                Debug.LogWarning("Can't open audio file \"" + url + "\" for object: " +
+                                 this.gameObject.name);
                 loadSpinner = false;
                 loadingSlider.gameObject.SetActive(false);
                 urlInputButton.gameObject.SetActive(true);
@@ -1379,8 +1379,8 @@ namespace Pribevia.UniVideo
             }
             else
             {
-                UnityEngine.Debug.LogWarning("Can't open Gif file \"" + mediaUrl + "\" for object: " +
-                                             this.gameObject.name);
+                Debug.LogWarning("Can't open Gif file \"" + mediaUrl + "\" for object: " +
+                                 this.gameObject.name);
                 loadSpinner = false;
                 loadingSlider.gameObject.SetActive(false);
                 urlInputButton.gameObject.SetActive(true);
