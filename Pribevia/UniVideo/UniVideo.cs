@@ -638,17 +638,14 @@ namespace Pribevia.UniVideo
                     mediaTime = vpAudioSource.time;
                 }
 
-                TimeSpan elapsedTime1 = TimeSpan.FromSeconds(mediaLength);
-                TimeSpan elapsedTime2 = TimeSpan.FromSeconds(mediaTime);
-
                 // Avoids dividing by zero when no media length is known.
                 seekSlider.SetValueWithoutNotify((mediaTime == 0 || mediaLength == 0)
                     ? 0
                     : (float) (mediaTime / mediaLength));
                 if (queue != null)
                     queue.UpdateTime(mediaLength, mediaTime);
-                endTimeText.text = mediaLength == 0 ? "00:00:00" : elapsedTime1.ToString("h\\:mm\\:ss");
-                currentTimeText.text = mediaTime == 0 ? "00:00:00" : elapsedTime2.ToString("h\\:mm\\:ss");
+                endTimeText.text = mediaLength == 0 ? "00:00:00" : TimeSpan.FromSeconds(mediaLength).ToString("h\\:mm\\:ss");
+                currentTimeText.text = mediaTime == 0 ? "00:00:00" : TimeSpan.FromSeconds(mediaTime).ToString("h\\:mm\\:ss");
                 updateFrameCounter = 10;
             }
             else
@@ -2106,18 +2103,15 @@ namespace Pribevia.UniVideo
             
             // A null texture falls back to 16x16 only for the reported source size; the aspect
             // uses the screen instead and the render texture is released further down.
-            int newHeight = blitTextureValid ? blitTexture.height : 16;
-            int newWidth = blitTextureValid ? blitTexture.width : 16;
-
-            _sourceTextureWidth = newWidth;
-            _sourceTextureHeight = newHeight;
+            _sourceTextureWidth = blitTextureValid ? blitTexture.width : 16;
+            _sourceTextureHeight = blitTextureValid ? blitTexture.height : 16;
 
             // Blit to render texture
             float renderAspectRatio = blitTextureValid
-                ? ((float) blitTexture.width / (float) blitTexture.height)
+                ? ((float) blitTexture.width / blitTexture.height)
                 : Screen.width / (float) Screen.height;
             float targetAspectRatio = (_globalTexture != null)
-                ? (float) _globalTexture.width / (float) _globalTexture.height
+                ? (float) _globalTexture.width / _globalTexture.height
                 : Screen.width / (float) Screen.height;
             blitScale = Vector2.one;
             blitOffset = Vector2.zero;
@@ -2187,10 +2181,10 @@ namespace Pribevia.UniVideo
                 Vector4 scaleOffset = new Vector4(blitScale.x, blitScale.y, blitOffset.x, blitOffset.y);
                 // Encodes the 3D layout into m30, negated for full-width layouts, so shaders read
                 // mode and size from one float; NONE stays 0 whatever the size.
-                int _3dMode = (int)this._3dMode;
+                int encoded3dMode = (int)_3dMode;
                 if(_3dModeSize == TV3DModeSize.Full)
-                    _3dMode *= -1;
-                shaderVideoData.m30 = _3dMode;
+                    encoded3dMode *= -1;
+                shaderVideoData.m30 = encoded3dMode;
                 if(!videoOn)
                     blitMaterial.SetVector("_ScaleOffset", scaleOffset);
                 blitMaterial.SetTexture("_SrcTex", blitTexture);
