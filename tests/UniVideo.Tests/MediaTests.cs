@@ -21,7 +21,7 @@ namespace UniVideo.Tests
         }
 
         [Fact]
-        public void J4_StreamingSiteLink_ResolvedByYtdlpAndPlayed()
+        public void StreamingSiteLink_ResolvedByYtdlpAndPlayed()
         {
             var scene = NewScene("https://www.youtube.com/watch?v=narrow&t=3");
 
@@ -30,7 +30,7 @@ namespace UniVideo.Tests
         }
 
         [Fact]
-        public void J5_Image_ShownLetterboxedForItsDuration_PauseHolds_SeekSetsWhatIsLeft()
+        public void Image_ShownLetterboxedForItsDuration_PauseHolds_SeekSetsWhatIsLeft()
         {
             var scene = NewScene(Url("still.png"));
             Assert.True(scene.Shows("still.png"));
@@ -50,7 +50,7 @@ namespace UniVideo.Tests
         }
 
         [Fact]
-        public void J6_Gif_FramesByDelays_CacheRemovedAtEnd()
+        public void Gif_FramesByDelays_CacheRemovedAtEnd()
         {
             var scene = NewScene(Url("anim.gif"));
             Assert.True(scene.Shows("frame_0001.png"));
@@ -84,7 +84,7 @@ namespace UniVideo.Tests
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
-        public void J7_Audio_ShowsAudioTexture_ThenNextAfterItsEnd(bool avPro)
+        public void Audio_ShowsAudioTexture_ThenNextAfterItsEnd(bool avPro)
         {
             var scene = NewScene(Url("tone.wav"), avPro: avPro);
             Assert.True(scene.Until(() => scene.player.endTimeText.text == "0:00:01"));
@@ -115,7 +115,7 @@ namespace UniVideo.Tests
         [InlineData("note.txt?type=image/gif", true)]
         [InlineData("anim.gif?fail=get", true)]
         [InlineData("https://www.youtube.com/", true)]
-        public void J8_Failure_TriesAlternateLink(string link, bool avPro)
+        public void Failure_TriesAlternateLink(string link, bool avPro)
         {
             var scene = IdleScene(avPro);
             scene.Act("type url " + (link.StartsWith("http") ? link : Url(link)), "click alt-url",
@@ -181,7 +181,7 @@ namespace UniVideo.Tests
         }
 
         [Fact]
-        public void J16_Quit_KillsRunningYtdlp_AndFreesGifFrames()
+        public void Quit_KillsRunningYtdlp_AndFreesGifFrames()
         {
             string slow = Path.Combine(Folder, "slow-yt-dlp");
             File.WriteAllText(slow, "#!/bin/sh\nsleep 30\n");

@@ -55,7 +55,7 @@ namespace UniVideo.Tests
         }
 
         [Fact]
-        public void J20_ProgramVariables_GoThroughCallbackOrField()
+        public void ProgramVariables_GoThroughCallbackOrField()
         {
             var script = NewScript();
             script.SetProgramVariable("level", 7);
@@ -76,7 +76,7 @@ namespace UniVideo.Tests
         }
 
         [Fact]
-        public void J21_DelayedEvents_FireWhenCounted_AndRepeat()
+        public void DelayedEvents_FireWhenCounted_AndRepeat()
         {
             var script = NewScript();
             script.SendCustomEventDelayedFrames(nameof(UdonScript.Ping), 0);
@@ -111,7 +111,7 @@ namespace UniVideo.Tests
         }
 
         [Fact]
-        public void J22_TypeName()
+        public void UdonTypeName_IsTheClassName()
         {
             Assert.Equal("UdonScript", NewScript().GetUdonTypeName());
         }

@@ -8,7 +8,7 @@ namespace UniVideo.Tests
     public class UniVideoTests
     {
         [Fact]
-        public void J1_DefaultLink_QueuedAndPlayedAfterStartDelay()
+        public void DefaultLink_QueuedAndPlayedAfterStartDelay()
         {
             var scene = NewScene(Url("wide.mp4"), title: "Wide");
             scene.Frames(0.8f);
@@ -20,7 +20,7 @@ namespace UniVideo.Tests
         }
 
         [Fact]
-        public void J1_PlaylistDefaultLink_LoadsAndPlays()
+        public void PlaylistDefaultLink_LoadsAndPlays()
         {
             string list = Write("start.playlist", $"{Url("narrow.mp4")}\t\tNarrow\n\n{Url("wide.mp4")}\n");
             var scene = NewScene(list);
@@ -32,7 +32,7 @@ namespace UniVideo.Tests
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
-        public void J18_PlaylistInProjectOrRemote_EmptyDefaultPlaysWhatIsQueued(bool remote)
+        public void PlaylistInProjectOrRemote_EmptyDefaultPlaysWhatIsQueued(bool remote)
         {
             string list = Write("modes.playlist", $"{Url("narrow.mp4")}\t{Url("wide.mp4")}\tFirst\n{Url("wide.mp4")}\n");
             var scene = remote
@@ -47,7 +47,7 @@ namespace UniVideo.Tests
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
-        public void J2_J3_DirectVideo_PlaysThenEndAdvancesQueue(bool avPro)
+        public void DirectVideo_PlaysThenEndAdvancesQueue(bool avPro)
         {
             var scene = NewScene(Url("narrow.mp4"), avPro: avPro);
             Assert.True(scene.Shows("narrow.mp4"));
@@ -62,7 +62,7 @@ namespace UniVideo.Tests
         }
 
         [Fact]
-        public void J9_Transport_PauseSeekSpeedLoopVolume()
+        public void Transport_PauseSeekSpeedLoopVolume()
         {
             var scene = NewScene(Url("wide.mp4"));
             Assert.True(scene.Shows("wide.mp4"));
@@ -135,7 +135,7 @@ namespace UniVideo.Tests
         }
 
         [Fact]
-        public void J10_Lock_ControlsDoNothing_SlidersAndDropdownsSnapBack()
+        public void Lock_ControlsDoNothing_SlidersAndDropdownsSnapBack()
         {
             var scene = NewScene(Url("wide.mp4"));
             Assert.True(scene.Shows("wide.mp4"));
@@ -154,7 +154,7 @@ namespace UniVideo.Tests
         }
 
         [Fact]
-        public void J11_LinkEntry_SendShownWithText_QueuesWithAltAndTitle()
+        public void LinkEntry_SendShownWithText_QueuesWithAltAndTitle()
         {
             var scene = IdleScene();
             Assert.NotNull(scene.Do("type title x"));
@@ -172,7 +172,7 @@ namespace UniVideo.Tests
         }
 
         [Fact]
-        public void J11_WithoutQueue_PlaysAtOnce()
+        public void LinkEntry_WithoutQueue_PlaysAtOnce()
         {
             var scene = IdleScene();
             scene.player.queue = null;
@@ -182,7 +182,7 @@ namespace UniVideo.Tests
         }
 
         [Fact]
-        public void J11_J18_TypedPlaylistLink_StartsWhenIdle()
+        public void TypedPlaylistLink_StartsWhenIdle()
         {
             string list = Write("typed.playlist", $"{Url("narrow.mp4")}\n{Url("wide.mp4")}\n");
             var scene = IdleScene();
@@ -194,7 +194,7 @@ namespace UniVideo.Tests
         }
 
         [Fact]
-        public void J12_BackendSwitch_ContinuesAtSameTime()
+        public void BackendSwitch_ContinuesAtSameTime()
         {
             var scene = NewScene(Url("wide.mp4"));
             Assert.True(scene.Shows("wide.mp4"));
@@ -212,7 +212,7 @@ namespace UniVideo.Tests
         }
 
         [Fact]
-        public void J12_SwitchWhileNextEntryLoads_PlaysItFromItsStart()
+        public void SwitchWhileNextEntryLoads_PlaysItFromItsStart()
         {
             var scene = NewScene(Url("wide.mp4"));
             Assert.True(scene.Shows("wide.mp4"));
@@ -226,7 +226,7 @@ namespace UniVideo.Tests
         }
 
         [Fact]
-        public void J12_SwitchAfterStop_KeepsQueueAndStaysStopped()
+        public void SwitchAfterStop_KeepsQueueAndStaysStopped()
         {
             var scene = NewScene(Url("wide.mp4"));
             Assert.True(scene.Shows("wide.mp4"));
@@ -240,7 +240,7 @@ namespace UniVideo.Tests
         }
 
         [Fact]
-        public void J12_SwitchWhileImageShows_ThenQueuedVideoPlaysFromItsStart()
+        public void SwitchWhileImageShows_ThenQueuedVideoPlaysFromItsStart()
         {
             var scene = NewScene(Url("narrow.mp4"));
             Assert.True(scene.Shows("narrow.mp4"));
@@ -254,7 +254,7 @@ namespace UniVideo.Tests
         }
 
         [Fact]
-        public void J12_SwitchWhilePaused_ShowsPlay_ThenGoesOnFromSavedTime()
+        public void SwitchWhilePaused_ShowsPlay_ThenGoesOnFromSavedTime()
         {
             var scene = NewScene(Url("wide.mp4"));
             Assert.True(scene.Shows("wide.mp4"));
@@ -270,7 +270,7 @@ namespace UniVideo.Tests
         }
 
         [Fact]
-        public void J13_3DModeAndWidth_EncodeM30WithSignForFullWidth()
+        public void Mode3DAndWidth_EncodeM30WithSignForFullWidth()
         {
             var scene = NewScene(Url("wide.mp4"));
             Assert.True(scene.Shows("wide.mp4"));
@@ -286,7 +286,7 @@ namespace UniVideo.Tests
         }
 
         [Fact]
-        public void J14_AudioMode_TogglesSpatialBlendOnAllOutputs()
+        public void AudioMode_TogglesSpatialBlendOnAllOutputs()
         {
             var scene = NewScene();
             scene.Act("click audio-mode");
@@ -302,7 +302,7 @@ namespace UniVideo.Tests
         [Theory]
         [InlineData(3200, 900, 1f, 2f, 0f, -0.5f)]
         [InlineData(1500, 1000, 1.185f, 1f, -0.093f, 0f)]
-        public void J15_ScreenOutput_LetterboxesWideAndPillarboxesNarrow(int width, int height, float sx, float sy, float ox, float oy)
+        public void ScreenOutput_LetterboxesWideAndPillarboxesNarrow(int width, int height, float sx, float sy, float ox, float oy)
         {
             var scene = NewScene();
             scene.player.standbyTexture = new Texture2D(width, height) { name = "standby" };
@@ -314,7 +314,7 @@ namespace UniVideo.Tests
         }
 
         [Fact]
-        public void J17_Queue_ProgressJumpAndRemove()
+        public void Queue_ProgressJumpAndRemove()
         {
             var scene = NewScene(Url("wide.mp4"));
             Assert.True(scene.Shows("wide.mp4"));
@@ -333,7 +333,7 @@ namespace UniVideo.Tests
         }
 
         [Fact]
-        public void J17_PersistedEntry_GoesToBackUnlessForced()
+        public void PersistedEntry_GoesToBackUnlessForced()
         {
             var scene = NewScene(Url("narrow.mp4"));
             Assert.True(scene.Shows("narrow.mp4"));
@@ -346,7 +346,7 @@ namespace UniVideo.Tests
         }
 
         [Fact]
-        public void J19_VideoSkybox_FollowsMode_AndRestores()
+        public void VideoSkybox_FollowsMode_AndRestores()
         {
             var scene = NewScene();
             scene.Act("click skybox", "pick 3d Side by Side Swapped");
