@@ -22,9 +22,9 @@ namespace UnityEngine
             Time.deltaTime = deltaTime;
             behaviours.RemoveAll(b => b.m_destroyed);
             List<Behaviour> live = Live();
-            foreach (var behaviour in live.Where(b => !b.m_started))
+            foreach (var behaviour in live.Where(b => !b.m_startCalled))
             {
-                behaviour.m_started = true;
+                behaviour.m_startCalled = true;
                 Send(behaviour, "Start");
             }
 

@@ -154,7 +154,7 @@ namespace UnityEngine
     public class Component : Object
     {
         internal bool m_destroyed;
-        internal bool m_started;
+        internal bool m_startCalled;
 
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
